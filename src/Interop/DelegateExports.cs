@@ -1,0 +1,33 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Interop
+{
+	internal static class DelegateExports
+	{
+		/// <summary>
+		/// ncType must be a handle to a non-generic delegate type whose signature matches the
+		/// native function.
+		/// </summary>
+		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr MarshalDelegateFromPointer(IntPtr ptr, IntPtr ncType)
+		{
+			return ObjectHandles.A(Marshal.GetDelegateForFunctionPointer(ptr, ObjectHandles.B<Type>(ncType)) as object);
+		}
+
+		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr MarshalPointerFromDelegate(IntPtr ncDelegate)
+		{
+			if (ncDelegate == IntPtr.Zero)
+			{
+				return IntPtr.Zero;
+			}
+			Delegate @delegate = ObjectHandles.A<Delegate>(ncDelegate);
+			if (@delegate == null)
+			{
+				throw new ArgumentException(string.Format("Unable to cast object to type '{0}'", typeof(Delegate).FullName));
+			}
+			// The returned pointer stays callable only while the delegate is kept alive on the
+			// managed side.
+			return Marshal.GetFunctionPointerForDelegate(@delegate);
+		}
+	}
+}

@@ -1,0 +1,101 @@
+using System;
+using System.Runtime.InteropServices;
+using VellaTro.dotNet;
+using VellaTro.dotNet.Core;
+
+namespace Interop
+{
+	/// <summary>
+	/// Exports that read a ClrEventArgs through its handle. Failures are caught and yield a zero
+	/// handle.
+	/// </summary>
+	internal static class EventArgsExports
+	{
+		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetEventParams(IntPtr ncEventArgs)
+		{
+			try
+			{
+				              return ObjectHandles.A(GetClrEventArgs(ncEventArgs).EventParams as object);
+			}
+			catch (Exception exception_B)
+			{
+				              ClrSession.A().A(exception_B);
+			}
+			return IntPtr.Zero;
+		}
+
+		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetEventArgs(IntPtr ncEventArgs)
+		{
+			try
+			{
+				              return ObjectHandles.A(GetClrEventArgs(ncEventArgs).EventArgs as object);
+			}
+			catch (Exception exception_B)
+			{
+				              ClrSession.A().A(exception_B);
+			}
+			return IntPtr.Zero;
+		}
+
+		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetEventName(IntPtr ncEventArgs)
+		{
+			try
+			{
+				              return (IntPtr)VellaTro.dotNet.Core.ClrString.CreateInstance(GetClrEventArgs(ncEventArgs).EventName);
+			}
+			catch (Exception exception_B)
+			{
+				              ClrSession.A().A(exception_B);
+			}
+			return IntPtr.Zero;
+		}
+
+		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr EventArgsToClrObject(IntPtr ncEventArgs)
+		{
+			try
+			{
+				              return ObjectHandles.A(ClrExensions.ToClrObject(GetClrEventArgs(ncEventArgs)) as object);
+			}
+			catch (Exception exception_B)
+			{
+				              ClrSession.A().A(exception_B);
+			}
+			return IntPtr.Zero;
+		}
+
+		/// <summary>
+		/// This goes through ObjectHandles.B rather than GetClrEventArgs, so that helper's
+		/// zero-handle and type checks do not apply here.
+		/// </summary>
+		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetEventArgsHandle(IntPtr ptr)
+		{
+			try
+			{
+				              return ObjectHandles.A(ObjectHandles.B<ClrEventArgs>(ptr) as object);
+			}
+			catch (Exception exception_B)
+			{
+				              ClrSession.A().A(exception_B);
+			}
+			return IntPtr.Zero;
+		}
+
+		/// <summary>
+		/// A zero handle is rejected first, so the error names ncEventArgs. A null lookup result is
+		/// reported as a failed cast to ClrEventArgs.
+		/// </summary>
+		private static ClrEventArgs GetClrEventArgs(IntPtr ptr)
+		{
+			if (ptr == IntPtr.Zero)
+			{
+				throw new ArgumentNullException("ncEventArgs");
+			}
+			ClrEventArgs clrEventArgs = ObjectHandles.A<ClrEventArgs>(ptr);
+			if (clrEventArgs == null)
+			{
+				throw new ArgumentException(string.Format("Unable to cast object to type '{0}'", typeof(ClrEventArgs).FullName));
+			}
+			return clrEventArgs;
+		}
+	}
+}
