@@ -472,13 +472,13 @@ namespace Interop {
 
         [UnmanagedCallersOnly]
         internal static byte TryParseDateTime(IntPtr ncDateTimeAsString, IntPtr ncDateTime) {
-            ncDateTime = IntPtr.Zero;
-
             try {
+                Marshal.WriteIntPtr(ncDateTime, IntPtr.Zero);
+
                 // Parsing uses the current culture, so the same string can parse differently, or
                 // fail, depending on the host thread's culture.
                 bool result = DateTime.TryParse(NativeStrings.GetString(ncDateTimeAsString, "dateTimeAsString"), out DateTime dateTime);
-                ncDateTime = ObjectHandles.CreateHandle(dateTime);
+                Marshal.WriteIntPtr(ncDateTime, ObjectHandles.CreateHandle(dateTime));
 
                 return BoolConverter.ToNativeBool(result);
             } catch(Exception ex) {

@@ -21,12 +21,12 @@ namespace Interop
 			try
 			{
 				              {
-					              return ObjectHandles.A(new Decimal(num, scale0, scale1, global::Interop.BoolConverter.A(sign), scale) as object);
+					              return ObjectHandles.CreateHandle(new Decimal(num, scale0, scale1, global::Interop.BoolConverter.ToBool(sign), scale) as object);
 				              }
 				           }
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -41,7 +41,7 @@ namespace Interop
 				           }
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return -1;
 		}
@@ -55,12 +55,12 @@ namespace Interop
 			try
 			{
 				              {
-					              return ObjectHandles.A(new Decimal(d) as object);
+					              return ObjectHandles.CreateHandle(new Decimal(d) as object);
 				              }
 				           }
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -70,14 +70,14 @@ namespace Interop
 			try
 			{
 				              {
-					              String text = global::Interop.BoolConverter.A(format, false);
+					              String text = global::Interop.BoolConverter.ReadString(format, false);
 					              Decimal num = GetDecimal(ncDecimal);
 					              return (IntPtr)VellaTro.dotNet.Core.ClrString.CreateInstance(num.ToString(text));
 				              }
 				           }
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -87,11 +87,11 @@ namespace Interop
 			try
 			{
 				              // Parsing uses the current culture's number format.
-				              return ObjectHandles.A(Decimal.Parse(global::Interop.NativeStrings.A(str, "decimalAsString")) as object);
+				              return ObjectHandles.CreateHandle(Decimal.Parse(global::Interop.NativeStrings.GetString(str, "decimalAsString")) as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -100,11 +100,11 @@ namespace Interop
 		{
 			try
 			{
-				              return ObjectHandles.A(GetDecimal(ncDecimal).ToClrObject() as object);
+				              return ObjectHandles.CreateHandle(GetDecimal(ncDecimal).ToClrObject() as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -113,11 +113,11 @@ namespace Interop
 		{
 			try
 			{
-				              return ObjectHandles.A(ObjectHandles.B<Decimal>(ptr) as object);
+				              return ObjectHandles.CreateHandle(ObjectHandles.Resolve<Decimal>(ptr) as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -132,7 +132,7 @@ namespace Interop
 			{
 				throw new ArgumentNullException("ncDecimal");
 			}
-			return ObjectHandles.A<Decimal>(ptr);
+			return ObjectHandles.GetObject<Decimal>(ptr);
 		}
 	}
 }

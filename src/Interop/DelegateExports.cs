@@ -11,7 +11,7 @@ namespace Interop
 		/// </summary>
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr MarshalDelegateFromPointer(IntPtr ptr, IntPtr ncType)
 		{
-			return ObjectHandles.A(Marshal.GetDelegateForFunctionPointer(ptr, ObjectHandles.B<Type>(ncType)) as object);
+			return ObjectHandles.CreateHandle(Marshal.GetDelegateForFunctionPointer(ptr, ObjectHandles.Resolve<Type>(ncType)) as object);
 		}
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr MarshalPointerFromDelegate(IntPtr ncDelegate)
@@ -20,7 +20,7 @@ namespace Interop
 			{
 				return IntPtr.Zero;
 			}
-			Delegate @delegate = ObjectHandles.A<Delegate>(ncDelegate);
+			Delegate @delegate = ObjectHandles.GetObject<Delegate>(ncDelegate);
 			if (@delegate == null)
 			{
 				throw new ArgumentException(string.Format("Unable to cast object to type '{0}'", typeof(Delegate).FullName));

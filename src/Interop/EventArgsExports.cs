@@ -15,11 +15,11 @@ namespace Interop
 		{
 			try
 			{
-				              return ObjectHandles.A(GetClrEventArgs(ncEventArgs).EventParams as object);
+				              return ObjectHandles.CreateHandle(GetClrEventArgs(ncEventArgs).EventParams as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -28,11 +28,11 @@ namespace Interop
 		{
 			try
 			{
-				              return ObjectHandles.A(GetClrEventArgs(ncEventArgs).EventArgs as object);
+				              return ObjectHandles.CreateHandle(GetClrEventArgs(ncEventArgs).EventArgs as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -45,7 +45,7 @@ namespace Interop
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -54,28 +54,28 @@ namespace Interop
 		{
 			try
 			{
-				              return ObjectHandles.A(ClrExensions.ToClrObject(GetClrEventArgs(ncEventArgs)) as object);
+				              return ObjectHandles.CreateHandle(ClrExensions.ToClrObject(GetClrEventArgs(ncEventArgs)) as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
 
 		/// <summary>
-		/// This goes through ObjectHandles.B rather than GetClrEventArgs, so that helper's
+		/// This goes through ObjectHandles.Resolve rather than GetClrEventArgs, so that helper's
 		/// zero-handle and type checks do not apply here.
 		/// </summary>
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetEventArgsHandle(IntPtr ptr)
 		{
 			try
 			{
-				              return ObjectHandles.A(ObjectHandles.B<ClrEventArgs>(ptr) as object);
+				              return ObjectHandles.CreateHandle(ObjectHandles.Resolve<ClrEventArgs>(ptr) as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -90,7 +90,7 @@ namespace Interop
 			{
 				throw new ArgumentNullException("ncEventArgs");
 			}
-			ClrEventArgs clrEventArgs = ObjectHandles.A<ClrEventArgs>(ptr);
+			ClrEventArgs clrEventArgs = ObjectHandles.GetObject<ClrEventArgs>(ptr);
 			if (clrEventArgs == null)
 			{
 				throw new ArgumentException(string.Format("Unable to cast object to type '{0}'", typeof(ClrEventArgs).FullName));

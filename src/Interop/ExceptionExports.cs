@@ -13,18 +13,18 @@ namespace Interop
 	{
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static void ResetErrorState()
 		{
-			ClrSession.A().c();
+			ClrSession.GetDefault().c();
 		}
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetSessionObject(Int32 clrObjectId)
 		{
 			try
 			{
-				              return ObjectHandles.A(global::Interop.ClrSession.A(clrObjectId) as object);
+				              return ObjectHandles.CreateHandle(global::Interop.ClrSession.A(clrObjectId) as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -33,18 +33,18 @@ namespace Interop
 		{
 			try
 			{
-				              String text = global::Interop.NativeStrings.A(ncTypeName, "typeName");
+				              String text = global::Interop.NativeStrings.GetString(ncTypeName, "typeName");
 				              ClrString clrString = ClrString.ToNCString(ncArgs);
 				              global::VellaTro.dotNet.Core.ClrHost host = ClrHost.Instance;
 				              object obj = ClrTypeConverter.UnwrapObject(host.ClrCreateInstance(text, clrString.Unwrap()));
 				              // The instance created from ncTypeName must be an Exception. Any
 				              // other type fails this cast with InvalidCastException, which is
 				              // caught.
-				              return ObjectHandles.A((Exception)obj as object);
+				              return ObjectHandles.CreateHandle((Exception)obj as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -54,11 +54,11 @@ namespace Interop
 			try
 			{
 				              // This exception is never thrown, so its StackTrace stays null.
-				              return ObjectHandles.A(new Exception(ClrString.ToNCString(ncMessage).Unwrap()) as object);
+				              return ObjectHandles.CreateHandle(new Exception(ClrString.ToNCString(ncMessage).Unwrap()) as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -72,15 +72,15 @@ namespace Interop
 				              // block has handled a failure.
 				              ClrHost instance = ClrHost.Instance;
 				              instance.ClearLastClrException();
-				              return ObjectHandles.A(ClrSession.A().B() as object);
+				              return ObjectHandles.CreateHandle(ClrSession.GetDefault().B() as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			finally
 			{
-				              ClrSession.A().c();
+				              ClrSession.GetDefault().c();
 			}
 			return IntPtr.Zero;
 		}
@@ -90,11 +90,11 @@ namespace Interop
 			try
 			{
 				              // InnerException is null when the exception has no cause.
-				              return ObjectHandles.A(GetException(ncException).InnerException as object);
+				              return ObjectHandles.CreateHandle(GetException(ncException).InnerException as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -105,11 +105,11 @@ namespace Interop
 			{
 				              // GetBaseException follows InnerException to the innermost
 				              // exception, or returns this one when there is none.
-				              return ObjectHandles.A(GetException(ncException).GetBaseException() as object);
+				              return ObjectHandles.CreateHandle(GetException(ncException).GetBaseException() as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -118,15 +118,15 @@ namespace Interop
 		{
 			try
 			{
-				              String text = global::Interop.NativeStrings.A(ncTypeName, "typeName");
+				              String text = global::Interop.NativeStrings.GetString(ncTypeName, "typeName");
 				              // Only the exact runtime type's full name is compared, ignoring
 				              // case. Base types do not match, so "System.Exception" gives false
 				              // for an ArgumentNullException.
-				              return global::Interop.BoolConverter.A(text.Equals(GetException(ncException).GetType().FullName, StringComparison.InvariantCultureIgnoreCase));
+				              return global::Interop.BoolConverter.ToNativeBool(text.Equals(GetException(ncException).GetType().FullName, StringComparison.InvariantCultureIgnoreCase));
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return 0;
 		}
@@ -135,11 +135,11 @@ namespace Interop
 		{
 			try
 			{
-				              return ObjectHandles.A(GetException(ncException).GetType() as object);
+				              return ObjectHandles.CreateHandle(GetException(ncException).GetType() as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -152,7 +152,7 @@ namespace Interop
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return 0;
 		}
@@ -165,7 +165,7 @@ namespace Interop
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -178,7 +178,7 @@ namespace Interop
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -193,7 +193,7 @@ namespace Interop
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -206,7 +206,7 @@ namespace Interop
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -219,13 +219,13 @@ namespace Interop
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static void RaiseClrException(IntPtr ncTypeName, IntPtr ncMessage)
 		{
-			ClrSession.A().c();
-			String text = global::Interop.NativeStrings.A(ncTypeName, "typeName");
-			String text2 = global::Interop.BoolConverter.A(ncMessage, true);
+			ClrSession.GetDefault().c();
+			String text = global::Interop.NativeStrings.GetString(ncTypeName, "typeName");
+			String text2 = global::Interop.BoolConverter.ReadString(ncMessage, true);
 			global::VellaTro.dotNet.Core.ClrHost host = ClrHost.Instance;
 			object obj = ClrTypeConverter.UnwrapObject(host.ClrCreateInstance(text, text2));
 			Exception exception_B = (Exception)obj;
-			ClrSession.A().ai(exception_B, null);
+			ClrSession.GetDefault().ai(exception_B, null);
 			throw ClrSession.b(exception_B);
 		}
 
@@ -233,11 +233,11 @@ namespace Interop
 		{
 			try
 			{
-				              return ObjectHandles.A(GetException(ptr).ToClrObject() as object);
+				              return ObjectHandles.CreateHandle(GetException(ptr).ToClrObject() as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -246,11 +246,11 @@ namespace Interop
 		{
 			try
 			{
-				              return ObjectHandles.A(ObjectHandles.B<Exception>(ptr) as object);
+				              return ObjectHandles.CreateHandle(ObjectHandles.Resolve<Exception>(ptr) as object);
 			}
 			catch (Exception exception_B)
 			{
-				              ClrSession.A().A(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
 			}
 			return IntPtr.Zero;
 		}
@@ -265,7 +265,7 @@ namespace Interop
 			{
 				throw new ArgumentNullException("ncException");
 			}
-			Exception ex = ObjectHandles.A<Exception>(ptr);
+			Exception ex = ObjectHandles.GetObject<Exception>(ptr);
 			if (ex == null)
 			{
 				throw new ArgumentException(string.Format("Unable to cast object to type '{0}'", typeof(Exception).FullName));

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using VellaTro.dotNet.Caching;
 using VellaTro.dotNet.Core;
 
 namespace Interop
@@ -30,7 +31,7 @@ namespace Interop
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -44,7 +45,7 @@ namespace Interop
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             // Lengths are never negative, so -1 always means failure.
             return -1;
@@ -62,7 +63,7 @@ namespace Interop
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -108,7 +109,7 @@ namespace Interop
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -122,7 +123,7 @@ namespace Interop
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return -1;
         }
@@ -137,7 +138,7 @@ namespace Interop
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -167,7 +168,7 @@ namespace Interop
             {
                 return;
             }
-            ObjectHandles.C(handle);
+            WeakReferenceManager.Instance.FreeHandle(handle);
         }
 
         [UnmanagedCallersOnly]

@@ -22,13 +22,13 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 if (type.IsVisible)
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -41,13 +41,13 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 if (type.IsPublic)
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -60,13 +60,13 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 if (type.IsValueType)
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -79,13 +79,13 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 if (type.IsEnum)
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -98,13 +98,13 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 if (type.IsArray)
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -117,13 +117,13 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 if (type.IsGenericType)
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -136,13 +136,13 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 if (type.IsByRef)
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -155,13 +155,13 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 if (type.IsPrimitive)
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -174,16 +174,16 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 // The second type skips ResolveType's checks. IsSubclassOf throws on a null type,
                 // and a type tested against itself gives 0.
-                Type otherType = ObjectHandles.B<Type>(otherHandle);
+                Type otherType = ObjectHandles.Resolve<Type>(otherHandle);
                 if (type.IsSubclassOf(otherType))
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -196,16 +196,16 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 // The object is unwrapped first, so the test sees the runtime value rather than
                 // its wrapper. A null value yields false.
-                object value = ClrTypeConverter.UnwrapObject(ObjectHandles.A(objectHandle));
+                object value = ClrTypeConverter.UnwrapObject(ObjectHandles.GetObject(objectHandle));
                 if (type.IsInstanceOfType(value))
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -218,16 +218,16 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 // Unlike IsSubclassOf, a null other type gives false here instead of throwing. A
                 // type is also assignable from itself.
-                Type otherType = ObjectHandles.B<Type>(otherHandle);
+                Type otherType = ObjectHandles.Resolve<Type>(otherHandle);
                 if (type.IsAssignableFrom(otherType))
                 {
-                    return BoolConverter.A(true);
+                    return BoolConverter.ToNativeBool(true);
                 }
-                return BoolConverter.A(false);
+                return BoolConverter.ToNativeBool(false);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return 0;
         }
@@ -237,18 +237,18 @@ namespace Interop
         {
             try
             {
-                string typeName = NativeStrings.A(typeNameHandle, "typeName");
-                bool throwError = BoolConverter.A(throwOnError);
-                bool ignore = BoolConverter.A(ignoreCase);
+                string typeName = NativeStrings.GetString(typeNameHandle, "typeName");
+                bool throwError = BoolConverter.ToBool(throwOnError);
+                bool ignore = BoolConverter.ToBool(ignoreCase);
                 // With throwOnError 0, an unknown name yields null instead of throwing. A name
                 // without assembly qualification is searched only in the calling assembly and the
                 // core library.
                 Type type = Type.GetType(typeName, throwError, ignore);
-                return ObjectHandles.A((object)type);
+                return ObjectHandles.CreateHandle((object)type);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -258,14 +258,14 @@ namespace Interop
         {
             try
             {
-                object value = ObjectHandles.A(objectHandle);
+                object value = ObjectHandles.GetObject(objectHandle);
                 // Passing true asks GetType to unwrap the value before reading its type. A null
                 // object gives a null type.
-                return ObjectHandles.A((object)ClrHost.Instance.GetType(value, true));
+                return ObjectHandles.CreateHandle((object)ClrHost.Instance.GetType(value, true));
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -279,11 +279,11 @@ namespace Interop
                 // BaseType is null for object and for interfaces, so a zero result here is not
                 // always a failure.
                 Type baseType = type.BaseType;
-                return ObjectHandles.A((object)baseType);
+                return ObjectHandles.CreateHandle((object)baseType);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -295,11 +295,11 @@ namespace Interop
             {
                 Type type = ResolveType(typeHandle);
                 Assembly assembly = type.Assembly;
-                return ObjectHandles.A((object)assembly);
+                return ObjectHandles.CreateHandle((object)assembly);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -317,7 +317,7 @@ namespace Interop
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -334,7 +334,7 @@ namespace Interop
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -350,7 +350,7 @@ namespace Interop
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -363,11 +363,11 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 // Making a by-ref of a by-ref type throws, so this works only on non-by-ref types.
                 Type byRefType = type.MakeByRefType();
-                return ObjectHandles.A((object)byRefType);
+                return ObjectHandles.CreateHandle((object)byRefType);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -381,11 +381,11 @@ namespace Interop
                 // Yields a single-dimension, zero-based array type. For example, Int32 becomes
                 // Int32[].
                 Type arrayType = type.MakeArrayType();
-                return ObjectHandles.A((object)arrayType);
+                return ObjectHandles.CreateHandle((object)arrayType);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -396,16 +396,16 @@ namespace Interop
             try
             {
                 Type type = ResolveType(typeHandle);
-                string typeArgumentNames = NativeStrings.A(typeArgumentNamesHandle, "typeArgumentNames");
+                string typeArgumentNames = NativeStrings.GetString(typeArgumentNamesHandle, "typeArgumentNames");
                 // The type must be a generic type definition, and the resolved types must match
                 // its parameter count, or MakeGenericType throws. For example, List`1 takes
                 // exactly one.
                 Type genericType = type.MakeGenericType(ClrHost.Instance.GetTypes(typeArgumentNames));
-                return ObjectHandles.A((object)genericType);
+                return ObjectHandles.CreateHandle((object)genericType);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -418,11 +418,11 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 // Null for types that are not arrays, pointers or by-ref types.
                 Type elementType = type.GetElementType();
-                return ObjectHandles.A((object)elementType);
+                return ObjectHandles.CreateHandle((object)elementType);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -434,11 +434,11 @@ namespace Interop
             {
                 Type type = ResolveType(typeHandle);
                 Type[] genericArguments = type.GetGenericArguments();
-                return ObjectHandles.A((object)genericArguments);
+                return ObjectHandles.CreateHandle((object)genericArguments);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -452,11 +452,11 @@ namespace Interop
                 // GetEnumNames throws for non-enum types. The names come back sorted by their
                 // values.
                 string[] names = type.GetEnumNames();
-                return ObjectHandles.A((object)names);
+                return ObjectHandles.CreateHandle((object)names);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -469,11 +469,11 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 // Values are typed as the enum and come in the same order as GetEnumNamesOf.
                 Array values = type.GetEnumValues();
-                return ObjectHandles.A((object)values);
+                return ObjectHandles.CreateHandle((object)values);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -484,14 +484,14 @@ namespace Interop
             try
             {
                 Type type = ResolveType(typeHandle);
-                object value = ClrTypeConverter.UnwrapObject(ObjectHandles.A(valueHandle));
+                object value = ClrTypeConverter.UnwrapObject(ObjectHandles.GetObject(valueHandle));
                 // A value that matches no member yields a null name rather than an error.
                 string name = type.GetEnumName(value);
                 return ClrString.CreateInstance(name);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -502,19 +502,19 @@ namespace Interop
             try
             {
                 Type type = ResolveType(typeHandle);
-                string memberName = BoolConverter.A(nameHandle, false);
-                object target = ClrTypeConverter.UnwrapObject(ObjectHandles.A(targetHandle));
+                string memberName = BoolConverter.ReadString(nameHandle, false);
+                object target = ClrTypeConverter.UnwrapObject(ObjectHandles.GetObject(targetHandle));
                 // The unwrapped arguments must be an object array, or the cast throws.
                 object[] arguments = (object[])ClrTypeConverter.UnwrapObjectAsArray(ObjectHandles.a(argumentsHandle));
                 // A null binder selects the default binder, and target must be null for static
                 // members. Exceptions thrown by the invoked member arrive wrapped in
                 // TargetInvocationException.
                 object result = type.InvokeMember(memberName, bindingFlags, null, target, arguments);
-                return ObjectHandles.A(result);
+                return ObjectHandles.CreateHandle(result);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -526,11 +526,11 @@ namespace Interop
             {
                 Type type = ResolveType(typeHandle);
                 IClrObject clrObject = type.ToClrObject();
-                return ObjectHandles.A((object)clrObject);
+                return ObjectHandles.CreateHandle((object)clrObject);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -542,12 +542,12 @@ namespace Interop
             {
                 // Unlike the exports that use ResolveType, this one does not reject a zero handle
                 // before the lookup.
-                Type type = ObjectHandles.B<Type>(typeHandle);
-                return ObjectHandles.A((object)type);
+                Type type = ObjectHandles.Resolve<Type>(typeHandle);
+                return ObjectHandles.CreateHandle((object)type);
             }
             catch (Exception exception)
             {
-                ClrSession.A().A(exception);
+                ClrSession.GetDefault().LogCallBackError(exception);
             }
             return IntPtr.Zero;
         }
@@ -560,7 +560,7 @@ namespace Interop
                 // cast failure.
                 throw new ArgumentNullException("ncType");
             }
-            Type type = ObjectHandles.A<Type>(typeHandle);
+            Type type = ObjectHandles.GetObject<Type>(typeHandle);
             // A non-zero handle can still yield no Type, and that case is reported as a failed
             // cast.
             if (type == null)

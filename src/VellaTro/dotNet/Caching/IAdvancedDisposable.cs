@@ -1,0 +1,4 @@
+namespace VellaTro.dotNet.Caching {
+  public interface IAdvancedDisposable : System.IDisposable {
+  }
+}
