@@ -54,7 +54,7 @@ static int start_runtime(const char *folder)
     }
     hostfxr_initialize_for_runtime_config_fn initialize = (hostfxr_initialize_for_runtime_config_fn)dlsym(hostfxr, "hostfxr_initialize_for_runtime_config");
     hostfxr_get_runtime_delegate_fn get_delegate = (hostfxr_get_runtime_delegate_fn)dlsym(hostfxr, "hostfxr_get_runtime_delegate");
-    hostfxr_close_fn close = (hostfxr_close_fn)dlsym(hostfxr, "hostfxr_close");
+    hostfxr_close_fn close_context = (hostfxr_close_fn)dlsym(hostfxr, "hostfxr_close");
 
     snprintf(config_path, sizeof config_path, "%s/VellaTro.dotNet.runtimeconfig.json", folder);
     snprintf(assembly_path, sizeof assembly_path, "%s/VellaTro.dotNet.dll", folder);
@@ -63,7 +63,7 @@ static int start_runtime(const char *folder)
         return 0;
     }
     int rc = get_delegate(context, hdt_load_assembly_and_get_function_pointer, (void **)&load_function);
-    close(context);
+    close_context(context);
     return rc == 0 && load_function != NULL;
 }
 

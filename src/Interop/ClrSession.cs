@@ -52,6 +52,10 @@ namespace Interop
 
         internal void Error(Exception exception) => LogCallBackError(exception);
 
+        /// <summary>
+        /// Records an exception that an export raises on purpose as the last error. sender is not
+        /// read.
+        /// </summary>
         internal void ai(Exception exception, object sender) => LogCallBackError(exception);
 
         internal Exception B()

@@ -59,9 +59,9 @@ public unsafe class TypeTests
         delegate* unmanaged<IntPtr, IntPtr> types = &AssemblyInterop.GetClrTypes;
         delegate* unmanaged<IntPtr, int> arrayLength = &ArrayInterop.GetArrayLength;
 
-        Assert.Equal(IntPtr.Zero, byName(Str("System.Net.Mail.MailAddress"), 0, 0));
-        Assert.Equal("System.Net.Mail.MailAddress", TypeName(Type("System.Net.Mail.MailAddress")));
-        Assert.Equal(2, arrayLength(types(Str("System.Xml.Linq.XDocument;System.Int32"))));
+        Assert.Equal(IntPtr.Zero, byName(Str("System.Formats.Tar.TarReader"), 0, 0));
+        Assert.Equal("System.Formats.Tar.TarReader", TypeName(Type("System.Formats.Tar.TarReader")));
+        Assert.Equal(2, arrayLength(types(Str("System.Text.Json.JsonDocument;System.Int32"))));
 
         Assert.Equal(IntPtr.Zero, types(Str("System.Int32;No.Such.Type")));
         Assert.Equal("System.TypeLoadException: Type cannot be found: No.Such.Type", LastError());
