@@ -58,7 +58,7 @@ public unsafe class EventTests
     }
 
     [UnmanagedCallersOnly]
-    private static void Count(IntPtr sender, IntPtr eventArgs)
+    private static void NoteEventName(IntPtr sender, IntPtr eventArgs)
     {
         delegate* unmanaged<IntPtr, IntPtr> name = &EventArgsExports.GetEventName;
         Seen.Add(Text(name(eventArgs)));
@@ -71,7 +71,7 @@ public unsafe class EventTests
         delegate* unmanaged<IntPtr, IntPtr, IntPtr, IntPtr, int> invokeInt32 = &NativeExports.InvokeInt32Method;
         delegate* unmanaged<IntPtr, IntPtr, IntPtr, IntPtr, int> invokeVoid = &NativeExports.InvokeVoidMethod;
         delegate* unmanaged<IntPtr, IntPtr, IntPtr*, void> triple = &Triple;
-        delegate* unmanaged<IntPtr, IntPtr, void> count = &Count;
+        delegate* unmanaged<IntPtr, IntPtr, void> count = &NoteEventName;
         IntPtr list = New("System.Collections.Generic.List`1[System.Int32]");
         invokeVoid(list, Str("Add"), IntPtr.Zero, Int(1));
         invokeVoid(list, Str("Add"), IntPtr.Zero, Int(2));
@@ -96,13 +96,6 @@ public unsafe class EventTests
         *result = IntPtr.Zero;
     }
 
-    [UnmanagedCallersOnly]
-    private static void OnUnloading(IntPtr sender, IntPtr eventArgs)
-    {
-        delegate* unmanaged<IntPtr, IntPtr> name = &EventArgsExports.GetEventName;
-        Seen.Add(Text(name(eventArgs)));
-    }
-
     [Fact]
     public void LoadContextsLoadAssembliesResolveAndUnload()
     {
@@ -122,7 +115,7 @@ public unsafe class EventTests
         delegate* unmanaged<IntPtr, IntPtr, byte> equals = &NativeExports.HandleEquals;
         delegate* unmanaged<IntPtr, IntPtr, BindingFlags, IntPtr, IntPtr, IntPtr> invoke = &TypeExports.InvokeMemberOf;
         delegate* unmanaged<IntPtr, IntPtr, IntPtr*, void> resolving = &OnResolving;
-        delegate* unmanaged<IntPtr, IntPtr, void> unloading = &OnUnloading;
+        delegate* unmanaged<IntPtr, IntPtr, void> unloading = &NoteEventName;
         string path = typeof(ObjectHandles).Assembly.Location;
 
         IntPtr plugins = create(Str("plugins"), 1);
