@@ -1,3 +1,4 @@
+using System.Reflection;
 using Interop;
 using static VellaTro.dotNet.Tests.Native;
 
@@ -46,6 +47,22 @@ public unsafe class ArrayTests
         Assert.Equal(8, AsInt(getElement2(wrapped, 2)));
         Assert.Equal(8, getInt32(numbers, 2));
         Assert.Equal(2, length2(objects));
+    }
+
+    [Fact]
+    public void ATypedArrayReachesAMethodAsItsSystemArray()
+    {
+        delegate* unmanaged<int, IntPtr> newByte = &ArrayInterop.NewByteArray;
+        delegate* unmanaged<IntPtr, int, byte, int> setByte = &ArrayInterop.SetByteElement;
+        delegate* unmanaged<IntPtr, IntPtr, BindingFlags, IntPtr, IntPtr, IntPtr> invoke = &TypeExports.InvokeMemberOf;
+
+        IntPtr bytes = newByte(3);
+        for (int i = 0; i < 3; i++)
+        {
+            setByte(bytes, i, (byte)(i + 1));
+        }
+        BindingFlags staticMethod = BindingFlags.InvokeMethod | BindingFlags.Static | BindingFlags.Public;
+        Assert.Equal("AQID", Text(invoke(Type("System.Convert"), Str("ToBase64String"), staticMethod, IntPtr.Zero, Args(bytes))));
     }
 
     [Fact]

@@ -54,6 +54,11 @@ namespace VellaTro.dotNet
             return _array.GetType();
         }
 
+        public object Unwrap()
+        {
+            return _array;
+        }
+
         public object GetValue(int index)
         {
             return _array.GetValue(index);

@@ -6,15 +6,20 @@ namespace VellaTro.dotNet.Core
     internal static class ClrTypeConverter
     {
         /// <summary>
-        /// A ClrObject gives its object, a static one null. Anything else, the array wrappers
-        /// included, comes back as it is.
+        /// A ClrObject gives its object, a static one null, and an Array wrapper, bare or in a
+        /// ClrObject, its System.Array. Anything else, an ObjectArray included, comes back as it is.
         /// </summary>
         internal static object UnwrapObject(object value)
         {
             ClrObject clrObject = value as ClrObject;
             if (clrObject != null)
             {
-                return clrObject.Value;
+                value = clrObject.Value;
+            }
+            VellaTro.dotNet.Array array = value as VellaTro.dotNet.Array;
+            if (array != null)
+            {
+                return array.Unwrap();
             }
             return value;
         }
