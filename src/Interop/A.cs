@@ -355,12 +355,22 @@ namespace Interop {
 
         [UnmanagedCallersOnly]
         internal static int SetDateTimeElement(IntPtr ncArray, int index, IntPtr ncDateTime) {
-            return SetArrayData(ncArray, index, ObjectHandles.Resolve<DateTime>(ncDateTime));
+            try {
+                return SetArrayData(ncArray, index, ObjectHandles.Resolve<DateTime>(ncDateTime));
+            } catch(Exception ex) {
+                ClrSession.GetDefault().LogCallBackError(ex);
+            }
+            return -1;
         }
 
         [UnmanagedCallersOnly]
         internal static int SetDecimalElement(IntPtr ncArray, int index, IntPtr ncDecimal) {
-            return SetArrayData(ncArray, index, ObjectHandles.Resolve<decimal>(ncDecimal));
+            try {
+                return SetArrayData(ncArray, index, ObjectHandles.Resolve<decimal>(ncDecimal));
+            } catch(Exception ex) {
+                ClrSession.GetDefault().LogCallBackError(ex);
+            }
+            return -1;
         }
 
         [UnmanagedCallersOnly]

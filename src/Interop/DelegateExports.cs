@@ -11,7 +11,15 @@ namespace Interop
 		/// </summary>
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr MarshalDelegateFromPointer(IntPtr ptr, IntPtr ncType)
 		{
-			return ObjectHandles.CreateHandle(Marshal.GetDelegateForFunctionPointer(ptr, ObjectHandles.Resolve<Type>(ncType)) as object);
+			try
+			{
+				return ObjectHandles.CreateHandle(Marshal.GetDelegateForFunctionPointer(ptr, ObjectHandles.Resolve<Type>(ncType)) as object);
+			}
+			catch (Exception exception_B)
+			{
+				ClrSession.GetDefault().LogCallBackError(exception_B);
+			}
+			return IntPtr.Zero;
 		}
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr MarshalPointerFromDelegate(IntPtr ncDelegate)
@@ -20,14 +28,22 @@ namespace Interop
 			{
 				return IntPtr.Zero;
 			}
-			Delegate @delegate = ObjectHandles.GetObject<Delegate>(ncDelegate);
-			if (@delegate == null)
+			try
 			{
-				throw new ArgumentException(string.Format("Unable to cast object to type '{0}'", typeof(Delegate).FullName));
+				Delegate @delegate = ObjectHandles.GetObject<Delegate>(ncDelegate);
+				if (@delegate == null)
+				{
+					throw new ArgumentException(string.Format("Unable to cast object to type '{0}'", typeof(Delegate).FullName));
+				}
+				// The returned pointer stays callable only while the delegate is kept alive on the
+				// managed side.
+				return Marshal.GetFunctionPointerForDelegate(@delegate);
 			}
-			// The returned pointer stays callable only while the delegate is kept alive on the
-			// managed side.
-			return Marshal.GetFunctionPointerForDelegate(@delegate);
+			catch (Exception exception_B)
+			{
+				ClrSession.GetDefault().LogCallBackError(exception_B);
+			}
+			return IntPtr.Zero;
 		}
 	}
 }

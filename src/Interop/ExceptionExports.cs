@@ -213,20 +213,36 @@ namespace Interop
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static void ThrowException(IntPtr ncException)
 		{
-			Exception exception = GetException(ncException);
-			throw ClrSession.b(exception);
+			try
+			{
+				              // The exception thrown here becomes the session's last error, as in every
+				              // other export.
+				              Exception exception = GetException(ncException);
+				              throw ClrSession.b(exception);
+			}
+			catch (Exception exception_B)
+			{
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
+			}
 		}
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static void RaiseClrException(IntPtr ncTypeName, IntPtr ncMessage)
 		{
-			ClrSession.GetDefault().c();
-			String text = global::Interop.NativeStrings.GetString(ncTypeName, "typeName");
-			String text2 = global::Interop.BoolConverter.ReadString(ncMessage, true);
-			global::VellaTro.dotNet.Core.ClrHost host = ClrHost.Instance;
-			object obj = ClrTypeConverter.UnwrapObject(host.ClrCreateInstance(text, text2));
-			Exception exception_B = (Exception)obj;
-			ClrSession.GetDefault().ai(exception_B, null);
-			throw ClrSession.b(exception_B);
+			try
+			{
+				              ClrSession.GetDefault().c();
+				              String text = global::Interop.NativeStrings.GetString(ncTypeName, "typeName");
+				              String text2 = global::Interop.BoolConverter.ReadString(ncMessage, true);
+				              global::VellaTro.dotNet.Core.ClrHost host = ClrHost.Instance;
+				              object obj = ClrTypeConverter.UnwrapObject(host.ClrCreateInstance(text, text2));
+				              Exception exception_B = (Exception)obj;
+				              ClrSession.GetDefault().ai(exception_B, null);
+				              throw ClrSession.b(exception_B);
+			}
+			catch (Exception exception_B)
+			{
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
+			}
 		}
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr ExceptionToClrObject(IntPtr ptr)

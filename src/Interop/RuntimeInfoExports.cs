@@ -17,9 +17,17 @@ namespace Interop
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetAssemblyFileVersion()
 		{
-			// This reads the version resource of the file this assembly was loaded from, not that
-			// of the host executable.
-			return (IntPtr)VellaTro.dotNet.Core.ClrString.CreateInstance(FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion.ToString());
+			try
+			{
+				// This reads the version resource of the file this assembly was loaded from, not that
+				// of the host executable.
+				return (IntPtr)VellaTro.dotNet.Core.ClrString.CreateInstance(FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion.ToString());
+			}
+			catch (Exception exception_B)
+			{
+				ClrSession.GetDefault().LogCallBackError(exception_B);
+			}
+			return IntPtr.Zero;
 		}
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static Int32 ReservedQuad(IntPtr ncProcessName, IntPtr ncProcessCmdLine, IntPtr ncWorkingDir, IntPtr ncOutput)

@@ -72,12 +72,15 @@ public unsafe class ArrayTests
         delegate* unmanaged<int, IntPtr> newString = &ArrayInterop.NewStringArray;
         delegate* unmanaged<IntPtr, int, int, int> setInt32 = &ArrayInterop.SetInt32Element;
         delegate* unmanaged<IntPtr, int, int> getInt32 = &ArrayInterop.GetInt32Element;
+        delegate* unmanaged<IntPtr, int, IntPtr, int> setDateTime = &ArrayInterop.SetDateTimeElement;
         delegate* unmanaged<IntPtr, int> length = &ArrayInterop.GetArrayLength;
         delegate* unmanaged<IntPtr, int> length2 = &NativeExports.GetArrayLength2;
 
         Assert.Equal(-1, getInt32(newInt32(2), 2));
         Assert.StartsWith("System.IndexOutOfRangeException:", LastError());
         Assert.Equal(-1, setInt32(newString(1), 0, 5));
+        Assert.StartsWith("System.InvalidCastException:", LastError());
+        Assert.Equal(-1, setDateTime(newInt32(1), 0, Str("no date")));
         Assert.StartsWith("System.InvalidCastException:", LastError());
         Assert.Equal(-1, length(Int(3)));
         Assert.Equal("System.ArgumentException: Unable to cast object to type 'System.Array'", LastError());

@@ -18,6 +18,8 @@ public unsafe class SessionTests
         delegate* unmanaged<IntPtr, IntPtr> stackTrace = &ExceptionExports.GetStackTrace;
         delegate* unmanaged<IntPtr, IntPtr> inner = &ExceptionExports.GetInnerException;
         delegate* unmanaged<IntPtr, IntPtr> baseException = &ExceptionExports.GetBaseException2;
+        delegate* unmanaged<IntPtr, void> throwException = &ExceptionExports.ThrowException;
+        delegate* unmanaged<IntPtr, IntPtr, void> raise = &ExceptionExports.RaiseClrException;
 
         IntPtr argument = create(Str("System.ArgumentException"), Str("bad value"));
 
@@ -31,6 +33,11 @@ public unsafe class SessionTests
         IntPtr outer = New("System.InvalidOperationException", Str("outer"), argument);
         Assert.Equal("bad value", Text(message(inner(outer))));
         Assert.Equal("bad value", Text(message(baseException(outer))));
+
+        throwException(argument);
+        Assert.Equal("System.ArgumentException: bad value", LastError());
+        raise(Str("System.InvalidOperationException"), Str("raised"));
+        Assert.Equal("System.InvalidOperationException: raised", LastError());
     }
 
     [Fact]
@@ -91,6 +98,11 @@ public unsafe class SessionTests
 
         delegate* unmanaged<int, int> back = (delegate* unmanaged<int, int>)toPointer(operation);
         Assert.Equal(10, back(5));
+
+        Assert.Equal(IntPtr.Zero, toDelegate((IntPtr)twice, Type("System.String")));
+        Assert.StartsWith("System.ArgumentException:", LastError());
+        Assert.Equal(IntPtr.Zero, toPointer(Str("no delegate")));
+        Assert.Equal("System.ArgumentException: Unable to cast object to type 'System.Delegate'", LastError());
     }
 
     [Fact]

@@ -267,11 +267,11 @@ namespace VellaTro.dotNet
             }
             var invokeMethod = delType.GetMethod("Invoke");
             var paraminfos = invokeMethod.GetParameters();
-            // Only ten numbered hooks exist, plus the (sender, e) form, so larger signatures are
-            // rejected up front.
-            if (paraminfos.Length > 11)
+            // The numbered hooks take at most ten parameters, and slot 11 holds the (sender, e)
+            // form, so larger signatures are rejected up front.
+            if (paraminfos.Length > 10)
             {
-                throw new Exception("Function pointer with more than 11 parameters is not allowed.");
+                throw new Exception("Function pointer with more than 10 parameters is not allowed.");
             }
             this._hasValueTypeParam = false;
             // Any value-type parameter in the delegate signature sets this flag. CreateDelegate

@@ -19,7 +19,7 @@ namespace VellaTro.dotNet.Core
         private static readonly ClrHost _instance = new ClrHost();
 
         /// <summary>
-        /// Each instance adds its own handler, and all handlers write the same static field.
+        /// Every instance shares one handler, which writes the static field.
         /// </summary>
         public ClrHost()
         {
@@ -30,9 +30,13 @@ namespace VellaTro.dotNet.Core
 
         private void InitFirstChanceException()
         {
-            // The handler is never removed, so it stays subscribed for the life of the process.
-            AppDomain.CurrentDomain.FirstChanceException += (sender, a) => _lastClrException = a.Exception;
+            // The handler is subscribed once, removed first so that another instance does not add
+            // it again, and stays subscribed for the life of the process.
+            AppDomain.CurrentDomain.FirstChanceException -= OnFirstChanceException;
+            AppDomain.CurrentDomain.FirstChanceException += OnFirstChanceException;
         }
+
+        private static void OnFirstChanceException(object sender, FirstChanceExceptionEventArgs a) => _lastClrException = a.Exception;
 
         private ClrObject CreateInstance(Type type, params object[] arguments)
         {
