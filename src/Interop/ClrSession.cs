@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using VellaTro.dotNet.Core;
 
 namespace Interop
 {
@@ -26,20 +25,15 @@ namespace Interop
         /// <summary>
         /// The session of the thread with that managed thread id, or null when that thread has none.
         /// </summary>
-        internal static ClrSession A(int id)
+        internal static ClrSession GetSession(int id)
         {
             Sessions.TryGetValue(id, out ClrSession session);
             return session;
         }
 
-        internal static int B(Exception exception)
+        internal static int GetHResult(Exception exception)
         {
             return exception.HResult;
-        }
-
-        internal static Exception b(Exception exception)
-        {
-            return ClrUtilityManager.AnalyseException(exception);
         }
 
         /// <summary>
@@ -52,18 +46,12 @@ namespace Interop
 
         internal void Error(Exception exception) => LogCallBackError(exception);
 
-        /// <summary>
-        /// Records an exception that an export raises on purpose as the last error. sender is not
-        /// read.
-        /// </summary>
-        internal void ai(Exception exception, object sender) => LogCallBackError(exception);
-
-        internal Exception B()
+        internal Exception GetLastError()
         {
             return _lastError;
         }
 
-        internal void c()
+        internal void ClearLastError()
         {
             _lastError = null;
         }

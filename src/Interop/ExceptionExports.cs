@@ -13,14 +13,14 @@ namespace Interop
 	{
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static void ResetErrorState()
 		{
-			ClrSession.GetDefault().c();
+			ClrSession.GetDefault().ClearLastError();
 		}
 
 		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetSessionObject(Int32 clrObjectId)
 		{
 			try
 			{
-				              return ObjectHandles.CreateHandle(global::Interop.ClrSession.A(clrObjectId) as object);
+				              return ObjectHandles.CreateHandle(ClrSession.GetSession(clrObjectId) as object);
 			}
 			catch (Exception exception_B)
 			{
@@ -72,7 +72,7 @@ namespace Interop
 				              // block has handled a failure.
 				              ClrHost instance = ClrHost.Instance;
 				              instance.ClearLastClrException();
-				              return ObjectHandles.CreateHandle(ClrSession.GetDefault().B() as object);
+				              return ObjectHandles.CreateHandle(ClrSession.GetDefault().GetLastError() as object);
 			}
 			catch (Exception exception_B)
 			{
@@ -80,7 +80,7 @@ namespace Interop
 			}
 			finally
 			{
-				              ClrSession.GetDefault().c();
+				              ClrSession.GetDefault().ClearLastError();
 			}
 			return IntPtr.Zero;
 		}
@@ -148,7 +148,7 @@ namespace Interop
 		{
 			try
 			{
-				              return global::Interop.ClrSession.B(GetException(ncException));
+				              return ClrSession.GetHResult(GetException(ncException));
 			}
 			catch (Exception exception_B)
 			{
@@ -218,7 +218,7 @@ namespace Interop
 				              // The exception thrown here becomes the session's last error, as in every
 				              // other export.
 				              Exception exception = GetException(ncException);
-				              throw ClrSession.b(exception);
+				              throw ClrUtilityManager.AnalyseException(exception);
 			}
 			catch (Exception exception_B)
 			{
@@ -230,14 +230,14 @@ namespace Interop
 		{
 			try
 			{
-				              ClrSession.GetDefault().c();
+				              ClrSession.GetDefault().ClearLastError();
 				              String text = global::Interop.NativeStrings.GetString(ncTypeName, "typeName");
 				              String text2 = global::Interop.BoolConverter.ReadString(ncMessage, true);
 				              global::VellaTro.dotNet.Core.ClrHost host = ClrHost.Instance;
 				              object obj = ClrTypeConverter.UnwrapObject(host.ClrCreateInstance(text, text2));
 				              Exception exception_B = (Exception)obj;
-				              ClrSession.GetDefault().ai(exception_B, null);
-				              throw ClrSession.b(exception_B);
+				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				              throw ClrUtilityManager.AnalyseException(exception_B);
 			}
 			catch (Exception exception_B)
 			{

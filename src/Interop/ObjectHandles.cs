@@ -81,7 +81,7 @@ namespace Interop
         /// Reads an arguments handle: an object array or ObjectArray gives object[], a wrapper its
         /// object.
         /// </summary>
-        internal static object a(IntPtr handle)
+        internal static object GetArguments(IntPtr handle)
         {
             return ClrTypeConverter.UnwrapObjectAsArray(GetObject(handle));
         }

@@ -505,7 +505,7 @@ namespace Interop
                 string memberName = BoolConverter.ReadString(nameHandle, false);
                 object target = ClrTypeConverter.UnwrapObject(ObjectHandles.GetObject(targetHandle));
                 // The unwrapped arguments must be an object array, or the cast throws.
-                object[] arguments = (object[])ClrTypeConverter.UnwrapObjectAsArray(ObjectHandles.a(argumentsHandle));
+                object[] arguments = (object[])ClrTypeConverter.UnwrapObjectAsArray(ObjectHandles.GetArguments(argumentsHandle));
                 // A null binder selects the default binder, and target must be null for static
                 // members. Exceptions thrown by the invoked member arrive wrapped in
                 // TargetInvocationException.

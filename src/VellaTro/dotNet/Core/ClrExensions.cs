@@ -19,7 +19,7 @@ namespace VellaTro.dotNet.Core
 
         internal static string GetPointerDataAsString(this nint handle, string paramName) => NativeStrings.GetString(handle, paramName);
 
-        internal static object CreateObjectFromPointerData(this nint handle) => ObjectHandles.a(handle);
+        internal static object CreateObjectFromPointerData(this nint handle) => ObjectHandles.GetArguments(handle);
 
         internal static void Release(this nint handle) => WeakReferenceManager.Instance.FreeHandle(handle);
 
