@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using VellaTro.dotNet;
 using VellaTro.dotNet.Core;
 
 namespace Interop
@@ -12,36 +11,33 @@ namespace Interop
 	internal static class DecimalExports
 	{
 		/// <summary>
-		/// num, scale0 and scale1 are the low, middle and high 32 bits of the integer, and scale (0
-		/// to 28) divides it by that power of ten. For example, 12345, 0, 0 with scale 2 gives
-		/// 123.45.
+		/// lo, mid and hi are the low, middle and high 32 bits of the integer, and scale (0 to 28)
+		/// divides it by that power of ten. For example, 12345, 0, 0 with scale 2 gives 123.45.
 		/// </summary>
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr CreateDecimalFromParts(Int32 num, Int32 scale0, Int32 scale1, byte sign, byte scale)
+		[UnmanagedCallersOnly]
+		internal static IntPtr CreateDecimalFromParts(Int32 lo, Int32 mid, Int32 hi, byte isNegative, byte scale)
 		{
 			try
 			{
-				              {
-					              return ObjectHandles.CreateHandle(new Decimal(num, scale0, scale1, global::Interop.BoolConverter.ToBool(sign), scale) as object);
-				              }
-				           }
-			catch (Exception exception_B)
+				return ObjectHandles.CreateHandle(new Decimal(lo, mid, hi, BoolConverter.ToBool(isNegative), scale));
+			}
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
 
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static Double DecimalToDouble(IntPtr ncDecimal)
+		[UnmanagedCallersOnly]
+		internal static Double DecimalToDouble(IntPtr ncDecimal)
 		{
 			try
 			{
-				              {
-					              return Convert.ToDouble(GetDecimal(ncDecimal));
-				              }
-				           }
-			catch (Exception exception_B)
+				return Convert.ToDouble(GetDecimal(ncDecimal));
+			}
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return -1;
 		}
@@ -50,74 +46,75 @@ namespace Interop
 		/// NaN, infinity or a value beyond the decimal range throws OverflowException, which the
 		/// catch below handles.
 		/// </summary>
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr CreateDecimalFromDouble(Double d)
+		[UnmanagedCallersOnly]
+		internal static IntPtr CreateDecimalFromDouble(Double d)
 		{
 			try
 			{
-				              {
-					              return ObjectHandles.CreateHandle(new Decimal(d) as object);
-				              }
-				           }
-			catch (Exception exception_B)
+				return ObjectHandles.CreateHandle(new Decimal(d));
+			}
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
 
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr DecimalToString(IntPtr ncDecimal, IntPtr format)
+		[UnmanagedCallersOnly]
+		internal static IntPtr DecimalToString(IntPtr ncDecimal, IntPtr format)
 		{
 			try
 			{
-				              {
-					              String text = global::Interop.BoolConverter.ReadString(format, false);
-					              Decimal num = GetDecimal(ncDecimal);
-					              return (IntPtr)VellaTro.dotNet.Core.ClrString.CreateInstance(num.ToString(text));
-				              }
-				           }
-			catch (Exception exception_B)
+				String valueFormat = BoolConverter.ReadString(format, false);
+				Decimal value = GetDecimal(ncDecimal);
+				return ClrString.CreateInstance(value.ToString(valueFormat));
+			}
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
 
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr ParseDecimal(IntPtr str)
+		[UnmanagedCallersOnly]
+		internal static IntPtr ParseDecimal(IntPtr str)
 		{
 			try
 			{
-				              // Parsing uses the current culture's number format.
-				              return ObjectHandles.CreateHandle(Decimal.Parse(global::Interop.NativeStrings.GetString(str, "decimalAsString")) as object);
+				// Parsing uses the current culture's number format.
+				return ObjectHandles.CreateHandle(Decimal.Parse(NativeStrings.GetString(str, "decimalAsString")));
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
 
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr DecimalToClrObject(IntPtr ncDecimal)
+		[UnmanagedCallersOnly]
+		internal static IntPtr DecimalToClrObject(IntPtr ncDecimal)
 		{
 			try
 			{
-				              return ObjectHandles.CreateHandle(GetDecimal(ncDecimal).ToClrObject() as object);
+				return ObjectHandles.CreateHandle(GetDecimal(ncDecimal).ToClrObject());
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
 
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr BoxDecimal(IntPtr ptr)
+		[UnmanagedCallersOnly]
+		internal static IntPtr BoxDecimal(IntPtr ptr)
 		{
 			try
 			{
-				              return ObjectHandles.CreateHandle(ObjectHandles.Resolve<Decimal>(ptr) as object);
+				return ObjectHandles.CreateHandle(ObjectHandles.Resolve<Decimal>(ptr));
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}

@@ -9,20 +9,22 @@ namespace Interop
 		/// ncType must be a handle to a non-generic delegate type whose signature matches the
 		/// native function.
 		/// </summary>
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr MarshalDelegateFromPointer(IntPtr ptr, IntPtr ncType)
+		[UnmanagedCallersOnly]
+		internal static IntPtr MarshalDelegateFromPointer(IntPtr ptr, IntPtr ncType)
 		{
 			try
 			{
-				return ObjectHandles.CreateHandle(Marshal.GetDelegateForFunctionPointer(ptr, ObjectHandles.Resolve<Type>(ncType)) as object);
+				return ObjectHandles.CreateHandle(Marshal.GetDelegateForFunctionPointer(ptr, ObjectHandles.Resolve<Type>(ncType)));
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
 
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr MarshalPointerFromDelegate(IntPtr ncDelegate)
+		[UnmanagedCallersOnly]
+		internal static IntPtr MarshalPointerFromDelegate(IntPtr ncDelegate)
 		{
 			if (ncDelegate == IntPtr.Zero)
 			{
@@ -39,9 +41,9 @@ namespace Interop
 				// managed side.
 				return Marshal.GetFunctionPointerForDelegate(@delegate);
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}

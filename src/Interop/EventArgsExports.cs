@@ -11,54 +11,58 @@ namespace Interop
 	/// </summary>
 	internal static class EventArgsExports
 	{
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetEventParams(IntPtr ncEventArgs)
+		[UnmanagedCallersOnly]
+		internal static IntPtr GetEventParams(IntPtr ncEventArgs)
 		{
 			try
 			{
-				              return ObjectHandles.CreateHandle(GetClrEventArgs(ncEventArgs).EventParams as object);
+				return ObjectHandles.CreateHandle(GetClrEventArgs(ncEventArgs).EventParams);
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
 
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetEventArgs(IntPtr ncEventArgs)
+		[UnmanagedCallersOnly]
+		internal static IntPtr GetEventArgs(IntPtr ncEventArgs)
 		{
 			try
 			{
-				              return ObjectHandles.CreateHandle(GetClrEventArgs(ncEventArgs).EventArgs as object);
+				return ObjectHandles.CreateHandle(GetClrEventArgs(ncEventArgs).EventArgs);
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
 
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetEventName(IntPtr ncEventArgs)
+		[UnmanagedCallersOnly]
+		internal static IntPtr GetEventName(IntPtr ncEventArgs)
 		{
 			try
 			{
-				              return (IntPtr)VellaTro.dotNet.Core.ClrString.CreateInstance(GetClrEventArgs(ncEventArgs).EventName);
+				return ClrString.CreateInstance(GetClrEventArgs(ncEventArgs).EventName);
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
 
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr EventArgsToClrObject(IntPtr ncEventArgs)
+		[UnmanagedCallersOnly]
+		internal static IntPtr EventArgsToClrObject(IntPtr ncEventArgs)
 		{
 			try
 			{
-				              return ObjectHandles.CreateHandle(ClrExensions.ToClrObject(GetClrEventArgs(ncEventArgs)) as object);
+				return ObjectHandles.CreateHandle(ClrExensions.ToClrObject(GetClrEventArgs(ncEventArgs)));
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
@@ -67,15 +71,16 @@ namespace Interop
 		/// This goes through ObjectHandles.Resolve rather than GetClrEventArgs, so that helper's
 		/// zero-handle and type checks do not apply here.
 		/// </summary>
-		[global::System.Runtime.InteropServices.UnmanagedCallersOnly]		internal static IntPtr GetEventArgsHandle(IntPtr ptr)
+		[UnmanagedCallersOnly]
+		internal static IntPtr GetEventArgsHandle(IntPtr ptr)
 		{
 			try
 			{
-				              return ObjectHandles.CreateHandle(ObjectHandles.Resolve<ClrEventArgs>(ptr) as object);
+				return ObjectHandles.CreateHandle(ObjectHandles.Resolve<ClrEventArgs>(ptr));
 			}
-			catch (Exception exception_B)
+			catch (Exception ex)
 			{
-				              ClrSession.GetDefault().LogCallBackError(exception_B);
+				ClrSession.GetDefault().LogCallBackError(ex);
 			}
 			return IntPtr.Zero;
 		}
