@@ -304,37 +304,37 @@ namespace Interop {
 
         [UnmanagedCallersOnly]
         internal static int SetBoolElement(IntPtr ncArray, int index, byte value) {
-            return SetArrayData(ncArray, index, (object)BoolConverter.ToBool(value));
+            return SetArrayData(ncArray, index, BoolConverter.ToBool(value));
         }
 
         [UnmanagedCallersOnly]
         internal static int SetByteElement(IntPtr ncArray, int index, byte value) {
-            return SetArrayData(ncArray, index, (object)value);
+            return SetArrayData(ncArray, index, value);
         }
 
         [UnmanagedCallersOnly]
         internal static int SetSByteElement(IntPtr ncArray, int index, sbyte value) {
-            return SetArrayData(ncArray, index, (object)value);
+            return SetArrayData(ncArray, index, value);
         }
 
         [UnmanagedCallersOnly]
         internal static int SetInt32Element(IntPtr ncArray, int index, int value) {
-            return SetArrayData(ncArray, index, (object)value);
+            return SetArrayData(ncArray, index, value);
         }
 
         [UnmanagedCallersOnly]
         internal static int SetInt16Element(IntPtr ncArray, int index, short value) {
-            return SetArrayData(ncArray, index, (object)value);
+            return SetArrayData(ncArray, index, value);
         }
 
         [UnmanagedCallersOnly]
         internal static int SetInt64Element(IntPtr ncArray, int index, long value) {
-            return SetArrayData(ncArray, index, (object)value);
+            return SetArrayData(ncArray, index, value);
         }
 
         [UnmanagedCallersOnly]
         internal static int SetSingleElement(IntPtr ncArray, int index, float value) {
-            return SetArrayData(ncArray, index, (object)value);
+            return SetArrayData(ncArray, index, value);
         }
 
         [UnmanagedCallersOnly]
@@ -344,7 +344,7 @@ namespace Interop {
 
         [UnmanagedCallersOnly]
         internal static int SetDoubleElement(IntPtr ncArray, int index, double value) {
-            return SetArrayData(ncArray, index, (object)value);
+            return SetArrayData(ncArray, index, value);
         }
 
         [UnmanagedCallersOnly]

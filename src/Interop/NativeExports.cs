@@ -117,9 +117,8 @@ internal static class NativeExports
     {
         try
         {
-            // The ClrString instance is cast to nint. nint.Zero comes back only when an exception
-            // is caught.
-            return (nint)ClrString.CreateInstance(GetClrObject(o).ToString()!);
+            // nint.Zero comes back only when an exception is caught.
+            return ClrString.CreateInstance(GetClrObject(o).ToString()!);
         }
         catch (Exception ex)
         {
@@ -587,7 +586,7 @@ internal static class NativeExports
         {
             // A failed read is logged inside GetFieldValue, and its null fallback still reaches
             // ClrString.CreateInstance. Only an exception thrown by that call is caught here.
-            return (nint)ClrString.CreateInstance(GetFieldValue<string>(o, s, null!));
+            return ClrString.CreateInstance(GetFieldValue<string>(o, s, null!));
         }
         catch (Exception ex)
         {
@@ -780,7 +779,7 @@ internal static class NativeExports
         {
             // A failed read is logged by the helper, and its null fallback is still handed to
             // ClrString.CreateInstance. Only an exception from that call is caught here.
-            return (nint)ClrString.CreateInstance(GetPropertyValue<string>(o, s, null!));
+            return ClrString.CreateInstance(GetPropertyValue<string>(o, s, null!));
         }
         catch (Exception ex)
         {
@@ -818,9 +817,7 @@ internal static class NativeExports
         try
         {
             var p = s.GetPointerDataAsString("propertyName")!;
-            // The int index is cast to object explicitly so it goes to the object-taking
-            // GetPropertyIndexValue overload as the index argument.
-            return GetClrObject(o).GetPropertyIndexValue(p, (object)@as).CreatePointer();
+            return GetClrObject(o).GetPropertyIndexValue(p, @as).CreatePointer();
         }
         catch (Exception ex)
         {
@@ -889,7 +886,7 @@ internal static class NativeExports
         {
             // The helper's default of null on failure is passed on to ClrString.CreateInstance, as
             // in the field and property string readers.
-            return (nint)ClrString.CreateInstance(GetPropertyIndexValue<string>(o, s, @as));
+            return ClrString.CreateInstance(GetPropertyIndexValue<string>(o, s, @as));
         }
         catch (Exception ex)
         {
@@ -923,7 +920,7 @@ internal static class NativeExports
             // read with GetPointerDataAsObject. The "typeNames" string goes along with the
             // property name.
             var t = @as.GetPointerDataAsString("typeNames")!;
-            return GetClrObject(o).GetPropertyIndexValue(p, t, (object)by.CreateObjectFromPointerData()).CreatePointer();
+            return GetClrObject(o).GetPropertyIndexValue(p, t, by.CreateObjectFromPointerData()).CreatePointer();
         }
         catch (Exception ex)
         {
@@ -1022,9 +1019,8 @@ internal static class NativeExports
         try
         {
             var p = s.GetPointerDataAsString("propertyName")!;
-            // by is cast to object like the index in GetIndexedProperty. The value handle is
-            // resolved with GetPointerDataAsObject.
-            GetClrObject(o).SetPropertyIndexValue(p, @as.GetPointerDataAsObject(), (object)by);
+            // The value handle is resolved with GetPointerDataAsObject.
+            GetClrObject(o).SetPropertyIndexValue(p, @as.GetPointerDataAsObject(), by);
             return 0;
         }
         catch (Exception ex)
@@ -1110,7 +1106,7 @@ internal static class NativeExports
             var t = @as.GetPointerDataAsString("typeNames")!;
             // The value is read with GetPointerDataAsObject and the index with
             // CreateObjectFromPointerData, so the two handles are decoded differently.
-            GetClrObject(o).SetPropertyIndexValue(p, t, by.GetPointerDataAsObject(), (object)db.CreateObjectFromPointerData());
+            GetClrObject(o).SetPropertyIndexValue(p, t, by.GetPointerDataAsObject(), db.CreateObjectFromPointerData());
             return 0;
         }
         catch (Exception ex)
@@ -1225,7 +1221,7 @@ internal static class NativeExports
         {
             var m = s.GetPointerDataAsString("methodName")!;
             var t = BoolConverter.GetPointerString(@as, false);
-            return (nint)ClrString.CreateInstance(GetClrObject(o).InvokeMethod<string>(m, t, by.CreateObjectFromPointerData()));
+            return ClrString.CreateInstance(GetClrObject(o).InvokeMethod<string>(m, t, by.CreateObjectFromPointerData()));
         }
         catch (Exception ex)
         {
@@ -1376,7 +1372,7 @@ internal static class NativeExports
             var gts = ClrHost.Instance.GetTypes(gt);
             var t = BoolConverter.GetPointerString(by, false);
             var ts = ClrHost.Instance.GetTypes(t);
-            return (nint)ClrString.CreateInstance(GetClrObject(o).InvokeGenericMethod<string>(m, gts, ts, db.CreateObjectFromPointerData()));
+            return ClrString.CreateInstance(GetClrObject(o).InvokeGenericMethod<string>(m, gts, ts, db.CreateObjectFromPointerData()));
         }
         catch (Exception ex)
         {
@@ -1635,9 +1631,7 @@ internal static class NativeExports
         try
         {
             var p = s.GetPointerDataAsString("propertyName")!;
-            // Unlike SetFieldValue<T>, the value is cast to object?, which boxes value types, and
-            // goes to the object overload of SetPropertyValue.
-            GetClrObject(o).SetPropertyValue(p, (object?)@as);
+            GetClrObject(o).SetPropertyValue(p, @as);
             return 0;
         }
         catch (Exception ex)
@@ -1653,9 +1647,7 @@ internal static class NativeExports
         try
         {
             var p = s.GetPointerDataAsString("propertyName")!;
-            // The value and the index are both passed as object?, so value types are boxed before
-            // the call.
-            GetClrObject(o).SetPropertyIndexValue(p, (object?)@as, by);
+            GetClrObject(o).SetPropertyIndexValue(p, @as, by);
             return 0;
         }
         catch (Exception ex)

@@ -58,8 +58,7 @@ namespace Interop
             {
                 // The caller owns this allocation and must release it through FreeBuffer or
                 // FreeBufferChecked. The text is copied as UTF-16 with a terminator.
-                nint result = Marshal.StringToHGlobalUni(ClrString.ToNCString(handle).Unwrap());
-                return result;
+                return Marshal.StringToHGlobalUni(ClrString.ToNCString(handle).Unwrap());
             }
             catch (Exception exception)
             {

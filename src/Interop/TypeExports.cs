@@ -244,7 +244,7 @@ namespace Interop
                 // without assembly qualification is searched only in the calling assembly and the
                 // core library.
                 Type type = Type.GetType(typeName, throwError, ignore);
-                return ObjectHandles.CreateHandle((object)type);
+                return ObjectHandles.CreateHandle(type);
             }
             catch (Exception exception)
             {
@@ -261,7 +261,7 @@ namespace Interop
                 object value = ObjectHandles.GetObject(objectHandle);
                 // Passing true asks GetType to unwrap the value before reading its type. A null
                 // object gives a null type.
-                return ObjectHandles.CreateHandle((object)ClrHost.Instance.GetType(value, true));
+                return ObjectHandles.CreateHandle(ClrHost.Instance.GetType(value, true));
             }
             catch (Exception exception)
             {
@@ -279,7 +279,7 @@ namespace Interop
                 // BaseType is null for object and for interfaces, so a zero result here is not
                 // always a failure.
                 Type baseType = type.BaseType;
-                return ObjectHandles.CreateHandle((object)baseType);
+                return ObjectHandles.CreateHandle(baseType);
             }
             catch (Exception exception)
             {
@@ -295,7 +295,7 @@ namespace Interop
             {
                 Type type = ResolveType(typeHandle);
                 Assembly assembly = type.Assembly;
-                return ObjectHandles.CreateHandle((object)assembly);
+                return ObjectHandles.CreateHandle(assembly);
             }
             catch (Exception exception)
             {
@@ -363,7 +363,7 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 // Making a by-ref of a by-ref type throws, so this works only on non-by-ref types.
                 Type byRefType = type.MakeByRefType();
-                return ObjectHandles.CreateHandle((object)byRefType);
+                return ObjectHandles.CreateHandle(byRefType);
             }
             catch (Exception exception)
             {
@@ -381,7 +381,7 @@ namespace Interop
                 // Yields a single-dimension, zero-based array type. For example, Int32 becomes
                 // Int32[].
                 Type arrayType = type.MakeArrayType();
-                return ObjectHandles.CreateHandle((object)arrayType);
+                return ObjectHandles.CreateHandle(arrayType);
             }
             catch (Exception exception)
             {
@@ -401,7 +401,7 @@ namespace Interop
                 // its parameter count, or MakeGenericType throws. For example, List`1 takes
                 // exactly one.
                 Type genericType = type.MakeGenericType(ClrHost.Instance.GetTypes(typeArgumentNames));
-                return ObjectHandles.CreateHandle((object)genericType);
+                return ObjectHandles.CreateHandle(genericType);
             }
             catch (Exception exception)
             {
@@ -418,7 +418,7 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 // Null for types that are not arrays, pointers or by-ref types.
                 Type elementType = type.GetElementType();
-                return ObjectHandles.CreateHandle((object)elementType);
+                return ObjectHandles.CreateHandle(elementType);
             }
             catch (Exception exception)
             {
@@ -434,7 +434,7 @@ namespace Interop
             {
                 Type type = ResolveType(typeHandle);
                 Type[] genericArguments = type.GetGenericArguments();
-                return ObjectHandles.CreateHandle((object)genericArguments);
+                return ObjectHandles.CreateHandle(genericArguments);
             }
             catch (Exception exception)
             {
@@ -452,7 +452,7 @@ namespace Interop
                 // GetEnumNames throws for non-enum types. The names come back sorted by their
                 // values.
                 string[] names = type.GetEnumNames();
-                return ObjectHandles.CreateHandle((object)names);
+                return ObjectHandles.CreateHandle(names);
             }
             catch (Exception exception)
             {
@@ -469,7 +469,7 @@ namespace Interop
                 Type type = ResolveType(typeHandle);
                 // Values are typed as the enum and come in the same order as GetEnumNamesOf.
                 Array values = type.GetEnumValues();
-                return ObjectHandles.CreateHandle((object)values);
+                return ObjectHandles.CreateHandle(values);
             }
             catch (Exception exception)
             {
@@ -526,7 +526,7 @@ namespace Interop
             {
                 Type type = ResolveType(typeHandle);
                 IClrObject clrObject = type.ToClrObject();
-                return ObjectHandles.CreateHandle((object)clrObject);
+                return ObjectHandles.CreateHandle(clrObject);
             }
             catch (Exception exception)
             {
@@ -543,7 +543,7 @@ namespace Interop
                 // Unlike the exports that use ResolveType, this one does not reject a zero handle
                 // before the lookup.
                 Type type = ObjectHandles.Resolve<Type>(typeHandle);
-                return ObjectHandles.CreateHandle((object)type);
+                return ObjectHandles.CreateHandle(type);
             }
             catch (Exception exception)
             {

@@ -426,7 +426,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -448,7 +448,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -464,7 +464,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -480,7 +480,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -496,7 +496,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -512,7 +512,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -528,7 +528,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -544,7 +544,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -560,7 +560,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -576,7 +576,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -592,7 +592,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -608,7 +608,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
         }
@@ -638,7 +638,7 @@ namespace VellaTro.dotNet
             }
             finally
             {
-                ((IntPtr)returnValue).ComPtrRelease();
+                returnValue.ComPtrRelease();
             }
             return rtvalue;
         }
@@ -662,7 +662,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -691,7 +691,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -715,7 +715,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -739,7 +739,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -763,7 +763,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -787,7 +787,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -811,7 +811,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -835,7 +835,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -859,7 +859,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -883,7 +883,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -907,7 +907,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
@@ -931,7 +931,7 @@ namespace VellaTro.dotNet
                 }
                 finally
                 {
-                    ((IntPtr)eventArgsPtr).ComPtrRelease();
+                    eventArgsPtr.ComPtrRelease();
                 }
             }
             else
