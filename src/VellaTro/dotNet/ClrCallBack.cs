@@ -21,7 +21,7 @@ namespace VellaTro.dotNet
         /// <param name="target">Event source object</param>
         /// <param name="eventInfo">Source object event info</param>
         /// <param name="callBackFunction">A valid callback function handle which is required to handle the event</param>
-        /// <remarks>callBackFunction is an audo-generated nativecode delegate
+        /// <remarks>callBackFunction is an auto-generated native code delegate
         /// of type "function(args: Variant; e: EventArgs) of Variant;" (or "procedure(args: Variant; e: EventArgs);")
         /// in a Delphi class declare block</remarks>
         public ClrCallBack(ClrObject target, EventInfo eventInfo, IntPtr callBackFunction)
@@ -73,7 +73,7 @@ namespace VellaTro.dotNet
         /// </summary>
         public IntPtr CallBackFunction { get; set; }
         /// <summary>
-        /// Event Deletegate
+        /// Event delegate type
         /// </summary>
         public Type EventHandlerType { get; }
 
@@ -173,7 +173,7 @@ namespace VellaTro.dotNet
         /// </summary>
         public IntPtr CallBackFunction { get; }
         /// <summary>
-        /// Event Deletegate
+        /// Event delegate type
         /// </summary>
         public Type EventHandlerType { get; }
 
@@ -336,7 +336,7 @@ namespace VellaTro.dotNet
                 throw new Exception("The supplied type is not a delegate type.");
             }
             var delegateMethod = delegateType.GetMethod("Invoke");
-            var delegateMethodParamters =
+            var delegateMethodParameters =
                    delegateMethod.GetParameters().Select(delegateParam => delegateParam.ParameterType);
 
             var methodParameters =
@@ -345,7 +345,7 @@ namespace VellaTro.dotNet
             // Zip pairs each hook-method parameter with the delegate parameter at the same
             // position. Where the types differ, the argument is wrapped in a Convert (for example,
             // boxing an int to object).
-            var parameters = methodParameters.Zip(delegateMethodParamters,
+            var parameters = methodParameters.Zip(delegateMethodParameters,
                                                 (methodType, delegateType) =>
                                                 {
                                                     var evp = System.Linq.Expressions.Expression.Parameter(delegateType);
@@ -441,7 +441,7 @@ namespace VellaTro.dotNet
             {
                 // With no parameters, null is passed as the params array. ClrEventArgs turns that
                 // into an empty ObjectArray rather than leaving EventParams null.
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, null).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, null).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -457,7 +457,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -473,7 +473,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -489,7 +489,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -505,7 +505,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -521,7 +521,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -537,7 +537,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -553,7 +553,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6, p7).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6, p7).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -569,7 +569,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6, p7, p8).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6, p7, p8).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -585,7 +585,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6, p7, p8, p9).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6, p7, p8, p9).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -601,7 +601,7 @@ namespace VellaTro.dotNet
         {
             if (_handler != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6, p7, p8, p9, p10).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6, p7, p8, p9, p10).ToComPtr();
                 try
                 {
                     _handler(CallbackTargetPointer, eventArgsPtr);
@@ -682,7 +682,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, null).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, null).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -706,7 +706,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -730,7 +730,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -754,7 +754,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -778,7 +778,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -802,7 +802,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -826,7 +826,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -850,7 +850,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6, p7).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6, p7).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -874,7 +874,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6, p7, p8).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6, p7, p8).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -898,7 +898,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6, p7, p8, p9).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6, p7, p8, p9).ToComPtr();
                 try
                 {
                     IntPtr returnValue;
@@ -922,7 +922,7 @@ namespace VellaTro.dotNet
             T retValue;
             if (_handlerR != null)
             {
-                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, (EventArgs)null, p1, p2, p3, p4, p5, p6, p7, p8, p9, p10).ToComPtr();
+                IntPtr eventArgsPtr = new ClrEventArgs(_callBack, null, p1, p2, p3, p4, p5, p6, p7, p8, p9, p10).ToComPtr();
                 try
                 {
                     IntPtr returnValue;

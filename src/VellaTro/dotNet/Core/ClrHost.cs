@@ -36,7 +36,7 @@ namespace VellaTro.dotNet.Core
             AppDomain.CurrentDomain.FirstChanceException += OnFirstChanceException;
         }
 
-        private static void OnFirstChanceException(object sender, FirstChanceExceptionEventArgs a) => _lastClrException = a.Exception;
+        private static void OnFirstChanceException(object sender, FirstChanceExceptionEventArgs e) => _lastClrException = e.Exception;
 
         private ClrObject CreateInstance(Type type, params object[] arguments)
         {
